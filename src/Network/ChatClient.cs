@@ -215,7 +215,9 @@ namespace BrasaVia.Network
         {
             var match = System.Text.RegularExpressions.Regex.Match(
                 json, $"\"{System.Text.RegularExpressions.Regex.Escape(key)}\"\\s*:\\s*\"((?:[^\\\\\"]|\\\\.)*)\"");
-            return match.Success ? match.Groups[1].Value.Replace("\\\"", "\"").Replace("\\\\", "\\").Replace("\\n", "\n").Replace("\\r", "\r") : "";
+            // One pass, so an escaped backslash followed by n stays a backslash and an n.
+            return match.Success ? System.Text.RegularExpressions.Regex.Replace(match.Groups[1].Value, "\\\\([\\\\\"nr])",
+                m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value) : "";
         }
 
         private static int GetJsonInt(string json, string key)

@@ -111,6 +111,10 @@ namespace BrasaVia.UI
             {
                 client.OnMessageReceived += OnMsg;
                 client.OnConnected += OnChatConnected;
+                // Service-Level Disconnect-Meldungen weiterleiten; vor dem Verbinden registriert, da ein
+                // sofort scheiternder ConnectAsync OnDisconnected noch im Aufruf feuert.
+                _onDisconnectedHandler = () => SetStatus("Getrennt …");
+                client.OnDisconnected += _onDisconnectedHandler;
 
                 // If already connected, subscriptions happen at once. Otherwise OnConnected,
                 // registered above, runs them after ConnectAsync; this is why the handler is
@@ -124,10 +128,6 @@ namespace BrasaVia.UI
                     SetStatus("Verbinde …");
                     client.ConnectAsync(session.Token);
                 }
-
-                // Service-Level Disconnect-Meldungen weiterleiten
-                _onDisconnectedHandler = () => SetStatus("Getrennt …");
-                client.OnDisconnected += _onDisconnectedHandler;
             }
             else
             {
