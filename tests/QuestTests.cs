@@ -17,7 +17,7 @@ namespace BrasaVia.Tests
                     + (e.Find("Progress").gameObject.activeSelf ? " " + e.Find("Progress").GetComponent<TMP_Text>().text : "")).ToArray();
 
         private static string RowColor(string list, int row) =>
-            ColorUtility.ToHtmlStringRGB(GameObject.Find(list).transform.GetChild(row).GetComponent<Image>().color);
+            ColorUtility.ToHtmlStringRGB(GameObject.Find(list).transform.Cast<Transform>().ElementAt(row).GetComponent<Image>().color);
 
         [Fact]
         public void Tracker_follows_the_session_and_highlights_objectives()

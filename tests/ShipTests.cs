@@ -47,7 +47,7 @@ namespace BrasaVia.Tests
             Game.Execute("click Slot(Clone)");
             Frames(1);
             Assert.Equal(new[] { "1 Autokanone Mk I 30/100 33CC33", "2 Pulslaser ∞ 33CC33", "3 Scanner AUS 404040" }, Slots());
-            GameObject.Find("Weapons").transform.GetChild(1).GetComponent<Button>().Click();
+            GameObject.Find("Weapons").transform.Cast<Transform>().ElementAt(1).GetComponent<Button>().Click();
             Frames(1);
             Assert.Equal(new[] { true, false }, GameSession.Instance.EquippedWeapons.Select(w => w.IsEnabled));
             Assert.False(PlayerSpawner.CurrentPlayerShip.GetComponent<AsteroidScanner>().enabled);

@@ -47,7 +47,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool activeSelfFlag = true;
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy =>
             !destroyed && activeSelfFlag && (transform.parentField is null || transform.parentField.gameObject.activeInHierarchy);
@@ -170,8 +169,6 @@ namespace UnityEngine
             set => localPosition = parentField is null ? value : value - parentField.position;
         }
         public Quaternion rotation { get => localRotation; set => localRotation = value; }
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
         /// <summary>The direct child of that name.</summary>
         public Transform Find(string n) => _children.FirstOrDefault(c => c.name == n);
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();

@@ -101,7 +101,6 @@ namespace UnityEngine.Networking
         public string method { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
-        public string error { get; private set; }
         public DownloadHandler downloadHandler { get; } = new DownloadHandler();
 
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
@@ -115,10 +114,9 @@ namespace UnityEngine.Networking
                 using var response = await _http.SendAsync(new HttpRequestMessage(new HttpMethod(method), url)).ConfigureAwait(false);
                 responseCode = (long)response.StatusCode;
                 downloadHandler.text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                if (!response.IsSuccessStatusCode) error = $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
                 result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
             }
-            catch (Exception e) { error = e.Message; result = Result.ConnectionError; }
+            catch (Exception) { result = Result.ConnectionError; }
         }
     }
 }
