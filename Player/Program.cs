@@ -253,7 +253,7 @@ namespace BrasaVia.Player
             panel.detailProgressText = Text("DetailProgress", detail);
             panel.emptyDetailHint = Text("EmptyHint", p, "Wähle eine Quest aus.");
 
-            foreach (var root in roots.Take(roots.Count - 1)) root.SetActive(true);
+            foreach (var root in roots.Where(r => r != canvas.gameObject)) root.SetActive(true);
             Login(sessionJson);
             canvas.gameObject.SetActive(true);
         }

@@ -14,8 +14,6 @@ namespace BrasaVia.Weapons
         public event Action OnLoadoutApplied;
 
         private List<GameSession.WeaponLoadout> _slots = new List<GameSession.WeaponLoadout>();
-        // Rest-Cooldown je Slot in Sekunden
-        private float[] _cooldowns = new float[0];
 
         public int SlotCount => _slots.Count;
 
@@ -29,7 +27,6 @@ namespace BrasaVia.Weapons
         public void ApplyLoadout(List<GameSession.WeaponLoadout> loadout)
         {
             _slots = loadout ?? new List<GameSession.WeaponLoadout>();
-            _cooldowns = new float[_slots.Count];
             Debug.Log($"[WeaponSystem] Loadout übernommen: {_slots.Count} Waffe(n).");
             OnLoadoutApplied?.Invoke();
         }
@@ -41,6 +38,7 @@ namespace BrasaVia.Weapons
         public void SetSlotEnabled(int index, bool enabled) => _slots[index].IsEnabled = enabled;
         public int GetSlotAmmo(int index) => _slots[index].AmmoCurrent;
         public int GetSlotMaxAmmo(int index) => _slots[index].AmmoMax;
-        public float GetSlotCooldown(int index) => _cooldowns[index];
+        // Rest-Cooldown in Sekunden; hier feuert nichts, also startet auch kein Cooldown.
+        public float GetSlotCooldown(int index) => 0f;
     }
 }

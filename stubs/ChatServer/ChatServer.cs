@@ -67,7 +67,9 @@ public static class ChatServer
                     break;
                 }
                 await to.SendAsync(Message(from, "whisper", content, true));
-                await from.SendAsync(new Dictionary<string, object>(Message(from, "whisper:sent", content, true)) { ["targetName"] = to.Name });
+                var sent = Message(from, "whisper:sent", content, true);
+                sent["targetName"] = to.Name;
+                await from.SendAsync(sent);
                 break;
         }
     }

@@ -88,7 +88,7 @@ namespace UnityEngine
         {
             if (_loading || c is not Behaviour b || b.destroyed) return;
             if (!b.awoken) { b.awoken = true; Send(b, "Awake"); }
-            if (b.enabled && !b.destroyed && b.gameObject.activeInHierarchy) Send(b, "OnEnable");
+            if (Runs(b)) Send(b, "OnEnable");
         }
 
         internal static void HierarchyActivated(GameObject go, bool active)
@@ -117,8 +117,11 @@ namespace UnityEngine
             else if (obj is Component c)
             {
                 if (c is Transform) return;
-                if (c is Behaviour b && Runs(b)) Send(b, "OnDisable");
-                if (c is Behaviour { awoken: true } awake) Send(awake, "OnDestroy");
+                if (c is Behaviour b)
+                {
+                    if (Runs(b)) Send(b, "OnDisable");
+                    if (b.awoken) Send(b, "OnDestroy");
+                }
                 c.gameObject.components.Remove(c);
                 c.destroyed = true;
             }
@@ -137,8 +140,7 @@ namespace UnityEngine
 
         internal static T Clone<T>(T original, Transform parent, (Vector3 position, Quaternion rotation)? placement) where T : Object
         {
-            var source = original as GameObject ?? (original as Component)?.gameObject
-                ?? throw new ArgumentException("Instantiate: nur GameObjects und Komponenten");
+            var source = original as GameObject ?? throw new ArgumentException("Instantiate: nur GameObjects");
             var map = new Dictionary<Object, Object>();
             GameObject copy;
             _loading = true;
@@ -158,7 +160,8 @@ namespace UnityEngine
 
         private static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name, source.transform is RectTransform) { activeSelfFlag = source.activeSelfFlag };
+            var go = new GameObject(source.name, source.transform is RectTransform);
+            go.SetActive(source.activeSelf);
             map[source] = go;
             map[source.transform] = go.transform;
             foreach (var c in source.components)

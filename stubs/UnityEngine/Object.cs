@@ -45,11 +45,10 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        internal bool activeSelfFlag = true;
         public Transform transform { get; private set; }
-        public bool activeSelf => activeSelfFlag;
+        public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy =>
-            !destroyed && activeSelfFlag && (transform.parentField is null || transform.parentField.gameObject.activeInHierarchy);
+            !destroyed && activeSelf && (transform.parentField is null || transform.parentField.gameObject.activeInHierarchy);
 
         public GameObject(string name = "New Game Object") : this(name, false) { }
         internal GameObject(string name, bool rect)
@@ -63,9 +62,9 @@ namespace UnityEngine
 
         public void SetActive(bool value)
         {
-            if (activeSelfFlag == value) return;
+            if (activeSelf == value) return;
             bool was = activeInHierarchy;
-            activeSelfFlag = value;
+            activeSelf = value;
             if (was != activeInHierarchy) EngineLoop.HierarchyActivated(this, !was);
         }
 
@@ -161,7 +160,7 @@ namespace UnityEngine
         internal Transform parentField;
         private readonly List<Transform> _children = new List<Transform>();
 
-        public Transform parent { get => parentField; set => SetParent(value); }
+        public Transform parent => parentField;
         // Plain hierarchy: a parent's position carries over, its rotation and scale do not.
         public Vector3 position
         {
@@ -177,7 +176,7 @@ namespace UnityEngine
         {
             var world = position;
             bool was = gameObject.activeInHierarchy;
-            parentField?._children.Remove(this);
+            Detach();
             parentField = p;
             p?._children.Add(this);
             if (worldPositionStays) position = world;
