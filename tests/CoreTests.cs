@@ -114,6 +114,13 @@ namespace BrasaVia.Tests
             Assert.False(nested);
             Assert.Equal(State.Playing, gsm.CurrentState);
             Assert.Equal(State.Paused, gsm.PreviousState);
+
+            // A handler that throws does not leave the machine stuck in its transition.
+            Action<State, State> broken = (from, to) => throw new InvalidOperationException("Handler kaputt");
+            gsm.OnStateChanged += broken;
+            Assert.Throws<InvalidOperationException>(() => gsm.TransitionTo(State.Paused));
+            gsm.OnStateChanged -= broken;
+            Assert.True(gsm.TransitionTo(State.Playing));
         }
 
         [Fact]
@@ -153,7 +160,7 @@ namespace BrasaVia.Tests
             });
 
             var request = UnityWebRequest.Get(url + "ok");
-            var sending = UnityWebRequestExtensions.SendWebRequest(request);
+            var sending = request.SendWebRequestAsync();
             await Task.Delay(300);
             Assert.False(sending.IsCompleted);
             answer.SetResult();
@@ -161,13 +168,13 @@ namespace BrasaVia.Tests
             Assert.Equal((UnityWebRequest.Result.Success, 200L, "pong"), (request.result, request.responseCode, request.downloadHandler.text));
 
             var failing = UnityWebRequest.Get(url + "fail");
-            await UnityWebRequestExtensions.SendWebRequest(failing);
+            await failing.SendWebRequestAsync();
             Assert.Equal((UnityWebRequest.Result.ProtocolError, 500L), (failing.result, failing.responseCode));
             await server;
             listener.Stop();
 
             var refused = UnityWebRequest.Get($"http://127.0.0.1:{FreePort()}/");
-            await UnityWebRequestExtensions.SendWebRequest(refused);
+            await refused.SendWebRequestAsync();
             Assert.Equal(UnityWebRequest.Result.ConnectionError, refused.result);
         }
     }

@@ -16,8 +16,13 @@ namespace BrasaVia.Tests
                 .Select(e => e.Find("Title").GetComponent<TMP_Text>().text
                     + (e.Find("Progress").gameObject.activeSelf ? " " + e.Find("Progress").GetComponent<TMP_Text>().text : "")).ToArray();
 
-        private static string RowColor(string list, int row) =>
-            ColorUtility.ToHtmlStringRGB(GameObject.Find(list).transform.Cast<Transform>().ElementAt(row).GetComponent<Image>().color);
+        // The row as drawn: its background tinted by the normal colour of its button.
+        private static string RowColor(string list, int row)
+        {
+            var go = GameObject.Find(list).transform.Cast<Transform>().ElementAt(row);
+            Color bg = go.GetComponent<Image>().color, tint = go.GetComponent<Button>().colors.normalColor;
+            return ColorUtility.ToHtmlStringRGB(new Color(bg.r * tint.r, bg.g * tint.g, bg.b * tint.b));
+        }
 
         [Fact]
         public void Tracker_follows_the_session_and_highlights_objectives()

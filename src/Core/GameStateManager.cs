@@ -107,8 +107,8 @@ namespace BrasaVia.Core
         /// </summary>
         public bool TransitionTo(GameState newState, string context = null)
         {
-            // Blocks re-entrant transitions started from inside an OnStateChanged handler; such a
-            // call returns false.
+            // Blocks re-entrant transitions started from inside an OnBeforeStateChange or
+            // OnStateChanged handler; such a call returns false.
             if (IsTransitioning)
             {
                 Debug.LogWarning($"[GameStateManager] Transition blockiert: Bereits im Übergang!");
@@ -121,21 +121,26 @@ namespace BrasaVia.Core
                 return false;
             }
 
-            // This fires before the flag is set, so a handler may start its own transition, after
-            // which this one continues from the state it left.
-            OnBeforeStateChange?.Invoke(CurrentState, newState);
-
+            // The flag is set before OnBeforeStateChange, so a handler cannot start its own
+            // transition and move the state away from the one checked above.
             IsTransitioning = true;
-            PreviousState = CurrentState;
-            CurrentState = newState;
+            try
+            {
+                OnBeforeStateChange?.Invoke(CurrentState, newState);
 
-            var msg = string.IsNullOrEmpty(context) ? "" : $" ({context})";
-            Debug.Log($"[GameStateManager] {PreviousState} → {CurrentState}{msg}");
+                PreviousState = CurrentState;
+                CurrentState = newState;
 
-            // If a handler throws here, IsTransitioning stays true and every later transition is
-            // blocked.
-            OnStateChanged?.Invoke(PreviousState, CurrentState);
-            IsTransitioning = false;
+                var msg = string.IsNullOrEmpty(context) ? "" : $" ({context})";
+                Debug.Log($"[GameStateManager] {PreviousState} → {CurrentState}{msg}");
+
+                OnStateChanged?.Invoke(PreviousState, CurrentState);
+            }
+            finally
+            {
+                // Also cleared when a handler throws, so later transitions are not blocked.
+                IsTransitioning = false;
+            }
 
             return true;
         }
@@ -161,10 +166,10 @@ namespace BrasaVia.Core
             catch (Exception ex)
             {
                 Debug.LogError($"[GameStateManager] Fehler in {newState}: {ex.Message}");
-                // ErrorMessage is set after the switch to Error, so OnStateChanged handlers for
-                // that change still see the earlier message.
-                TransitionTo(GameState.Error, ex.Message);
+                // ErrorMessage is set before the switch to Error, so OnStateChanged handlers can
+                // read it.
                 ErrorMessage = ex.Message;
+                TransitionTo(GameState.Error, ex.Message);
                 return false;
             }
         }

@@ -147,17 +147,26 @@ namespace BrasaVia.Network
 
         private async Task ReceiveLoopAsync()
         {
+            // Keeps its own socket and token source, so a reconnect cannot hand it the new ones.
+            ClientWebSocket ws = _ws;
+            CancellationTokenSource cts = _cts;
             byte[] buf = new byte[8192];
+            // A message larger than buf arrives in several parts; they are joined until
+            // EndOfMessage.
+            var message = new System.IO.MemoryStream();
             try
             {
-                while (_ws.State == WebSocketState.Open && _cts != null && !_cts.IsCancellationRequested)
+                while (ws.State == WebSocketState.Open && !cts.IsCancellationRequested)
                 {
-                    WebSocketReceiveResult result = await _ws.ReceiveAsync(new ArraySegment<byte>(buf), _cts.Token);
+                    WebSocketReceiveResult result = await ws.ReceiveAsync(new ArraySegment<byte>(buf), cts.Token);
                     // A Close frame ends the loop; binary frames are skipped.
                     if (result.MessageType == WebSocketMessageType.Close) break;
                     if (result.MessageType != WebSocketMessageType.Text) continue;
 
-                    string json = Encoding.UTF8.GetString(buf, 0, result.Count);
+                    message.Write(buf, 0, result.Count);
+                    if (!result.EndOfMessage) continue;
+                    string json = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
+                    message.SetLength(0);
                     ParseIncoming(json);
                 }
             }
@@ -166,8 +175,10 @@ namespace BrasaVia.Network
 
             Debug.Log("[ChatClient] Getrennt.");
             // Enqueued after every loop exit (Close frame, cancellation or error), so
-            // OnDisconnected always reaches listeners through Update.
-            _incoming.Enqueue(new ChatMessageData { IsSystemDisconnect = true });
+            // OnDisconnected reaches listeners through Update; not when a reconnect has already
+            // replaced this loop's connection.
+            if (_cts == null || _cts == cts)
+                _incoming.Enqueue(new ChatMessageData { IsSystemDisconnect = true });
         }
 
         private static void ParseIncoming(string json)

@@ -91,9 +91,9 @@ namespace BrasaVia.Network
                 // Miss: Salve zieht am Ziel vorbei.
                 Vector3 seitlich = (to - from).normalized;
                 // The point moves missOffset further along the shot line plus missOffset in a
-                // random direction. With 12 m, tracers land between 0 and 24 m from the original
+                // random direction across it. With 12 m, tracers land about 17 m from the original
                 // target.
-                to += seitlich * missOffset + Random.insideUnitSphere.normalized * missOffset;
+                to += seitlich * missOffset + Vector3.Cross(seitlich, Random.insideUnitSphere).normalized * missOffset;
             }
             Vector3 dir = to - from;
             // LookRotation needs a non-zero direction; identity is used when from and to nearly

@@ -13,10 +13,10 @@ namespace BrasaVia.Network
         /// Polls isDone after each Task.Yield, so the caller resumes only when the request has
         /// finished, whether it succeeded or failed.
         /// </summary>
-        public static async Task SendWebRequest(this UnityWebRequest req)
+        public static async Task SendWebRequestAsync(this UnityWebRequest req)
         {
-            // Calls UnityWebRequest's own instance method, because instance members take
-            // precedence over extension methods. This is not a recursive call.
+            // Calls UnityWebRequest's own instance method. The wrapper has a name of its own, since
+            // an extension method named like an instance method is never chosen.
             UnityWebRequestAsyncOperation op = req.SendWebRequest();
             while (!op.isDone)
                 await Task.Yield();

@@ -84,7 +84,9 @@ namespace BrasaVia.UI
             {
                 _myUserId = session.UserId;
                 _factionId = session.FactionId;
-                _sectorKey = session.CurrentSectorKey;
+                // Wie in OnChatConnected: ohne Sektor-Key in der Session bleibt der bisherige.
+                if (!string.IsNullOrEmpty(session.CurrentSectorKey))
+                    _sectorKey = session.CurrentSectorKey;
                 Debug.Log($"[ChatWindow] Session-Daten geladen: UserId={_myUserId}, FactionId={_factionId}, SectorKey='{_sectorKey}'");
             }
             else

@@ -105,9 +105,19 @@ namespace BrasaVia.UI
             PopulateContainer(allQuestContainer,       all,       allCountText,       C_ACTIVE_DOT);
             PopulateContainer(completedQuestContainer, completed, completedCountText, C_COMPLETED_DOT);
 
-            // Highlight für ausgewählten Eintrag wiederherstellen
+            // Ausgewählte Quest (per MissionKey) in der neuen Liste wiederfinden, Highlight und
+            // Details auffrischen; ist sie entfallen, wieder den Hinweis zeigen.
             if (_selectedQuest != null)
+            {
+                _selectedQuest = all.Find(q => q.MissionKey == _selectedQuest.MissionKey);
                 UpdateRowHighlights();
+                if (_selectedQuest != null) ShowDetail(_selectedQuest);
+                else
+                {
+                    if (detailPanel != null)     detailPanel.SetActive(false);
+                    if (emptyDetailHint != null) emptyDetailHint.gameObject.SetActive(true);
+                }
+            }
         }
 
         // ════════════════════════════════════════════════════════════
@@ -189,9 +199,8 @@ namespace BrasaVia.UI
             var btn = row.AddComponent<Button>();
             var colors = btn.colors;
             // The row background is the Button's target graphic, so the tint multiplies
-            // rowBg.color. A clear normal colour would multiply it to transparent, so the row only
-            // shows a tint on hover or press.
-            colors.normalColor      = Color.clear;
+            // rowBg.color. A white normal colour keeps it, so the row and its highlight show.
+            colors.normalColor      = Color.white;
             colors.highlightedColor = new Color(1f, 1f, 1f, 0.07f);
             colors.pressedColor     = new Color(1f, 1f, 1f, 0.15f);
             btn.colors = colors;
@@ -242,8 +251,7 @@ namespace BrasaVia.UI
         // ════════════════════════════════════════════════════════════
         void ShowDetail(ActiveQuest quest)
         {
-            // Nothing in this class ever reactivates the hint or hides the panel again, so they
-            // stay this way after the first selection.
+            // Refresh shows the hint and hides the panel again once the selected quest is gone.
             if (emptyDetailHint != null) emptyDetailHint.gameObject.SetActive(false);
             if (detailPanel != null)     detailPanel.SetActive(true);
 
