@@ -89,11 +89,11 @@ namespace BrasaVia.Network
             if (missed)
             {
                 // Miss: Salve zieht am Ziel vorbei.
-                Vector3 seitlich = (to - from).normalized;
+                Vector3 shotDir = (to - from).normalized;
                 // The point moves missOffset further along the shot line plus missOffset in a
                 // random direction across it. With 12 m, tracers land about 17 m from the original
                 // target.
-                to += seitlich * missOffset + Vector3.Cross(seitlich, Random.insideUnitSphere).normalized * missOffset;
+                to += shotDir * missOffset + Vector3.Cross(shotDir, Random.insideUnitSphere).normalized * missOffset;
             }
             Vector3 dir = to - from;
             // LookRotation needs a non-zero direction; identity is used when from and to nearly
@@ -115,7 +115,7 @@ namespace BrasaVia.Network
                 if (!missed && impact != null) SpawnTimed(impact, to, rot, 3f, impactScale);
             }
         }
-        /// <summary>Trommelsalve: N Tracer in salveInterval-Abstand, jeder mit eigenem Muendungsfeuer.</summary>
+        /// <summary>Trommelsalve: N Tracer in salvoInterval-Abstand, jeder mit eigenem Muendungsfeuer.</summary>
         private IEnumerator SalvoRoutine(Vector3 from, Vector3 to, Quaternion rot, bool skipMuzzle,
             GameObject muzzle, GameObject projectile, GameObject impact, float speed, int count, float impactScale)
         {
